@@ -35,7 +35,7 @@ namespace GalriRa
         {
             Dictionary<string, object> hvConfigs = new Dictionary<string,object>();
             string exePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string parentPath = exePath.Substring(0, exePath.LastIndexOf("\\")).Replace("\\", "/");
+            string parentPath = Path.GetDirectoryName(exePath).Replace("\\", "/");
             string configPath = parentPath + "/systemCfg.properties";
             logger.Log("System Config : " + configPath);
 
