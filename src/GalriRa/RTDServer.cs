@@ -382,7 +382,7 @@ namespace GalriRa
                                     if (wsQuoteQueue.Count > 0)
                                     {
                                         List<string> queues = new List<string>();
-                                        for (int i = 0; i < wsQuoteQueue.Count; i++)
+                                        for (int i = 0, count = wsQuoteQueue.Count; i < count; i++)
                                         {
                                             string sendString = "";
                                             if (wsQuoteQueue.TryDequeue(out sendString))
