@@ -56,9 +56,10 @@ namespace GalriRa.Tests
             using (var sheet = new Sheet())
             {
                 // Nothing listens on this port, so each connection attempt logs an ERROR line.
-                sheet.Start(2039);
                 File.Delete(log);
+                sheet.Start(2039);
                 Assert.True(sheet.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("[ERROR]")));
+                Assert.DoesNotContain("[INFO]", File.ReadAllText(log));
                 Assert.DoesNotContain("[LOG]", File.ReadAllText(log));
             }
             using (var sheet = new Sheet())
