@@ -514,7 +514,7 @@ namespace GalriRa
 
         public void ServerTerminate()
         {
-            if (websocket != null && websocket.State == WebSocketState.Open)
+            if (dispatcher != null)
             {
                dispatcher.Dispose();
             }

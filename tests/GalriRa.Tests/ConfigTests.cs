@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using GalriRa;
 using Xunit;
 
@@ -50,7 +51,7 @@ namespace GalriRa.Tests
         }
 
         [Fact]
-        public void ServerStartLogsInfoOnlyWhenEnabled()
+        public void ServerStartLogsInfoOnlyWhenEnabledAndServerTerminateStopsTheDispatcher()
         {
             string log = Path.Combine(Path.GetDirectoryName(typeof(RTDServer).Assembly.Location), "log.txt");
             using (var sheet = new Sheet())
@@ -65,10 +66,15 @@ namespace GalriRa.Tests
             using (var sheet = new Sheet())
             {
                 sheet.Start(2039, true);
-                string text = File.ReadAllText(log);
-                Assert.Contains("[INFO] Finish Load configs", text);
-                Assert.Contains("[LOG] Create web socket client", text);
+                Assert.True(sheet.Until(() => File.ReadAllText(log).Contains("Try open socket")));
+                // A new socket, such as each reconnect makes, is not opened once the server has ended.
+                sheet.Server.createWebsocket();
             }
+            Thread.Sleep(300);
+            string text = File.ReadAllText(log);
+            Assert.Contains("[INFO] Finish Load configs", text);
+            Assert.Contains("[LOG] Create web socket client", text);
+            Assert.DoesNotContain("Try open socket", text.Substring(text.LastIndexOf("RTD Server terminated")));
         }
     }
 
