@@ -35,7 +35,8 @@ namespace GalriRa
 
         /// <summary>
         /// Keyed by the upper-cased symbol. _topicToCode is the reverse lookup. STATE topics live
-        /// only in _cmdTopic and never enter the other two.
+        /// only in _cmdTopic and never enter the other two. _requestedCodes is also read on the socket
+        /// and dispatcher threads, so every use of it locks it.
         /// </summary>
         private readonly Dictionary<string, CodeFieldStruct> _requestedCodes = new Dictionary<string, CodeFieldStruct>();
         private readonly Dictionary<int, string> _topicToCode = new Dictionary<int, string>();
@@ -142,12 +143,15 @@ namespace GalriRa
                 {
                     return ExcelErrorUtil.ToComError(ExcelError.ExcelErrorValue);
                 }
-                if (!this._requestedCodes.ContainsKey(function))
+                lock (_requestedCodes)
                 {
-                    this._requestedCodes[function] = new CodeFieldStruct();
-                }
+                    if (!this._requestedCodes.ContainsKey(function))
+                    {
+                        this._requestedCodes[function] = new CodeFieldStruct();
+                    }
 
-                _requestedCodes[function].addFields(TopicID, fields);
+                    _requestedCodes[function].addFields(TopicID, fields);
+                }
 
                 this._topicToCode[TopicID] = function;
                 GetNewValues = true;
@@ -177,7 +181,7 @@ namespace GalriRa
 
             if (!code.Equals(""))
             {
-                if (this._requestedCodes.ContainsKey(code))
+                lock (_requestedCodes) if (this._requestedCodes.ContainsKey(code))
                 {
                     CodeFieldStruct codeToField = this._requestedCodes[code];
                     
@@ -524,7 +528,7 @@ namespace GalriRa
             }
             if (reconnectTimer != null) reconnectTimer.Dispose();
             // Subscriptions and values not yet delivered are dropped.
-            _requestedCodes.Clear();
+            lock (_requestedCodes) _requestedCodes.Clear();
             _topicToCode.Clear();
 
             //clear queue
@@ -584,7 +588,7 @@ namespace GalriRa
             logger.Log("After Reconnect -> resend all requests");
             // Sends one subscribe per symbol carrying all its distinct fields. For example, fields
             // a and b give "a|b".
-            foreach (KeyValuePair<string, CodeFieldStruct> pair in _requestedCodes)
+            lock (_requestedCodes) foreach (KeyValuePair<string, CodeFieldStruct> pair in _requestedCodes)
             {
                 CodeFieldStruct codeTofield = pair.Value;
                 string[] fields = codeTofield.GetAllRequestedField();
@@ -610,7 +614,7 @@ namespace GalriRa
                     }
                 }
 
-                if (symbol != null && _requestedCodes.ContainsKey(symbol))
+                lock (_requestedCodes) if (symbol != null && _requestedCodes.ContainsKey(symbol))
                 {
                     CodeFieldStruct codeTofield = _requestedCodes[symbol];
                     int[] topics = codeTofield.GetAllTopics();
