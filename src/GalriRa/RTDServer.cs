@@ -473,6 +473,9 @@ namespace GalriRa
                     }
                     List<string> list2 = adddcodelist[argu[4]];
                     list2.Add(argu[5]);
+                    // A remove of the same field earlier in the batch is dropped, so the field
+                    // stays subscribed although adds go out first.
+                    if (removecodelist.ContainsKey(argu[4])) removecodelist[argu[4]].Remove(argu[5]);
                 }
                 else if (argu[1].Equals("1") && argu[3].Equals("3"))
                 {

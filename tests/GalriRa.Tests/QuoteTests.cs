@@ -61,7 +61,7 @@ namespace GalriRa.Tests
         }
 
         [Fact]
-        public void AFieldIsRemovedWithItsLastTopic()
+        public void AFieldIsRemovedWithItsLastTopicAndKeptWhenATopicTakesItAgain()
         {
             Assert.True(sheet.Until(Connected));
             sheet.Connect(2, "0700.HK", "last");
@@ -71,6 +71,14 @@ namespace GalriRa.Tests
             sheet.Server.DisconnectData(3);
             Assert.True(sheet.Until(() => quotes.Received.Any(c => c.StartsWith("-1,1,0,3,"))));
             Assert.Equal(new[] { "-1,1,0,3,0700.HK,last" }, quotes.Received.Where(c => c.StartsWith("-1,1,0,3,")));
+            // Removed and asked for again in one batch, the field stays subscribed.
+            sheet.Connect(4, "0700.HK", "last");
+            Assert.True(sheet.Until(() => Count("-1,1,0,2,0700.HK,last") == 1));
+            sheet.Server.DisconnectData(4);
+            sheet.Connect(5, "0700.HK", "last");
+            Assert.True(sheet.Until(() => Count("-1,1,0,2,0700.HK,last") == 2));
+            quotes.Feed("0700.HK last=403");
+            Assert.True(sheet.Until(() => Equals(sheet.Value(5), 403.0)));
         }
 
         [Fact]
