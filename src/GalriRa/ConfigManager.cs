@@ -53,10 +53,10 @@ namespace GalriRa
                     }
 
                     string[] StrArr2 = line.Split(new[] { "=" }, StringSplitOptions.None);
-                    // A line with a second "=" stops the read, so keys after it are never loaded.
+                    // A line with a second "=" is skipped too.
                     if (StrArr2.Length != 2)
                     {
-                        break;
+                        continue;
                     }
 
                     string key = StrArr2[0].Trim();

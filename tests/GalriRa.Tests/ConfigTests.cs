@@ -31,12 +31,12 @@ namespace GalriRa.Tests
         }
 
         [Fact]
-        public void ALineWithASecondEqualsStopsTheRead()
+        public void ALineWithASecondEqualsIsSkipped()
         {
             var configs = Read("RTDChangePortInterval=250\nRTDPorts=3001=3002\nRTDLogEnabled=true\n");
             Assert.Equal("250", configs["RTDChangePortInterval"]);
             Assert.Equal(DefaultPorts, configs["RTDPorts"]);
-            Assert.Equal("false", configs["RTDLogEnabled"]);
+            Assert.Equal("true", configs["RTDLogEnabled"]);
         }
 
         [Theory]
