@@ -52,7 +52,7 @@ namespace GalriRa
 
         private Timer dispatcher;
 
-        private bool isRunningDispatcher = false;
+        private int isRunningDispatcher = 0;
 
         private RTDState state = RTDState.WAIT_INIT;
 
@@ -310,9 +310,8 @@ namespace GalriRa
             dispatcher = new Timer((c) =>{
                 // Skips a tick while the previous one is still running, so state transitions don't
                 // overlap.
-                if (!isRunningDispatcher)
+                if (Interlocked.CompareExchange(ref isRunningDispatcher, 1, 0) == 0)
                 {
-                    isRunningDispatcher = true;
                     //preprocess at first
 
                     if (needUpdate || updateQueue.Count > 0)
@@ -440,7 +439,7 @@ namespace GalriRa
                     {
                         
                     }
-                    isRunningDispatcher = false;
+                    isRunningDispatcher = 0;
                 }
             }, null , TimeSpan.Zero,TimeSpan.FromMilliseconds(60));
 
