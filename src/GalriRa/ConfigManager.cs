@@ -52,21 +52,21 @@ namespace GalriRa
                         continue;
                     }
 
-                    string[] StrArr2 = line.Split(new[] { "=" }, StringSplitOptions.None);
+                    string[] keyValue = line.Split(new[] { "=" }, StringSplitOptions.None);
                     // A line with a second "=" is skipped too.
-                    if (StrArr2.Length != 2)
+                    if (keyValue.Length != 2)
                     {
                         continue;
                     }
 
-                    string key = StrArr2[0].Trim();
-                    string value = StrArr2[1].Trim();
+                    string key = keyValue[0].Trim();
+                    string value = keyValue[1].Trim();
 
                     logger.Log("key : " + key + " value : " + value);
 
                     if (key.Equals("RTDPorts"))
                     {
-                        string[] ports = StrArr2[1].Trim().Split(new[] { "," }, StringSplitOptions.None);
+                        string[] ports = keyValue[1].Trim().Split(new[] { "," }, StringSplitOptions.None);
                         List<string> p = new List<string>();
                         // Entries that are not integers are dropped. If none are left, the key
                         // stays absent and the default port list is used.
