@@ -456,7 +456,7 @@ namespace GalriRa
 
             List<string> returnList = new List<string>();
 
-            Dictionary<string, List<string>> adddcodelist = new Dictionary<string, List<string>>();
+            Dictionary<string, List<string>> addcodelist = new Dictionary<string, List<string>>();
             Dictionary<string, List<string>> removecodelist = new Dictionary<string, List<string>>();
 
             foreach (string cmd in list)
@@ -465,13 +465,12 @@ namespace GalriRa
                 // Part 1 "1" is REQID_QUOTE; part 3 "2" is add-both and "3" is remove.
                 if (argu[1].Equals("1") && argu[3].Equals("2"))
                 {
-                    if (!adddcodelist.ContainsKey(argu[4]))
+                    if (!addcodelist.ContainsKey(argu[4]))
                     {
                         //code not found
-                        adddcodelist.Add(argu[4], new List<string>());
+                        addcodelist.Add(argu[4], new List<string>());
                     }
-                    List<string> list2 = adddcodelist[argu[4]];
-                    list2.Add(argu[5]);
+                    addcodelist[argu[4]].Add(argu[5]);
                     // A remove of the same field earlier in the batch is dropped, so the field
                     // stays subscribed although adds go out first.
                     if (removecodelist.ContainsKey(argu[4])) removecodelist[argu[4]].Remove(argu[5]);
@@ -484,8 +483,7 @@ namespace GalriRa
                         //code not found
                         removecodelist.Add(argu[4], new List<string>());
                     }
-                    List<string> list2 = removecodelist[argu[4]];
-                    list2.Add(argu[5]);
+                    removecodelist[argu[4]].Add(argu[5]);
                 }
                 else
                 {
@@ -493,13 +491,13 @@ namespace GalriRa
                 }
             }
 
-            foreach (string c in adddcodelist.Keys)
+            foreach (string c in addcodelist.Keys)
             {
-                string result = string.Join("|", adddcodelist[c]);
+                string result = string.Join("|", addcodelist[c]);
                 if (result.Length > 0)
                 {
-                    string adddcmd = "-1,1,0,2," + c + "," + result;
-                    returnList.Add(adddcmd);
+                    string addcmd = "-1,1,0,2," + c + "," + result;
+                    returnList.Add(addcmd);
                 }
             }
 
