@@ -462,8 +462,7 @@ namespace GalriRa
             foreach (string cmd in list)
             {
                 string[] argu = cmd.Split(new[] { "," }, StringSplitOptions.None);
-                // Part 1 "1" is REQID_QUOTE; part 3 "2" is add-both and "3" is remove.
-                if (argu[1].Equals("1") && argu[3].Equals("2"))
+                if (argu[1].Equals(Sender.REQID_QUOTE) && argu[3].Equals(Sender.COMMAND_ADD_BOTH))
                 {
                     if (!addcodelist.ContainsKey(argu[4]))
                     {
@@ -475,7 +474,7 @@ namespace GalriRa
                     // stays subscribed although adds go out first.
                     if (removecodelist.ContainsKey(argu[4])) removecodelist[argu[4]].Remove(argu[5]);
                 }
-                else if (argu[1].Equals("1") && argu[3].Equals("3"))
+                else if (argu[1].Equals(Sender.REQID_QUOTE) && argu[3].Equals(Sender.COMMAND_REMOVE))
                 {
 
                     if (!removecodelist.ContainsKey(argu[4]))
