@@ -222,7 +222,7 @@ namespace GalriRa
         /// </summary>
         public Array RefreshData(ref int TopicCount)
         {
-            Dictionary<int, object> ht = new Dictionary<int, object>();
+            Dictionary<int, object> topicValues = new Dictionary<int, object>();
             int i = 0;
             // STATE topics are reported on every refresh so they follow the connection without
             // their own notification.
@@ -232,11 +232,11 @@ namespace GalriRa
                 {
                     if (websocket != null && isPassphrasePassed)
                     {
-                        ht[cmdTopic.Key] = "Connected";
+                        topicValues[cmdTopic.Key] = "Connected";
                     }
                     else
                     {
-                        ht[cmdTopic.Key] = "Disconnected";
+                        topicValues[cmdTopic.Key] = "Disconnected";
                     }
                 }
             }
@@ -247,7 +247,7 @@ namespace GalriRa
                 //clear all data
                 foreach (KeyValuePair<int, string> pair in _topicToCode)
                 {
-                    ht[pair.Key] = ExcelErrorUtil.ToComError(ExcelError.ExcelErrorValue);
+                    topicValues[pair.Key] = ExcelErrorUtil.ToComError(ExcelError.ExcelErrorValue);
                 }
                 clearAlldata = false;
             }
@@ -255,19 +255,18 @@ namespace GalriRa
             {
                 KeyValuePair<int,object> pair;
                 while(updateQueue.TryDequeue(out pair)){
-                    ht[pair.Key] = pair.Value;
+                    topicValues[pair.Key] = pair.Value;
                 }
             }
 
-            object[,] results = new object[2, ht.Count];
-            i = 0;
-            foreach (KeyValuePair<int, object> item in ht)
+            object[,] results = new object[2, topicValues.Count];
+            foreach (KeyValuePair<int, object> item in topicValues)
             {
                 results[0, i] = item.Key;
                 results[1, i] = item.Value;
                 i++;
             }
-            TopicCount = ht.Count;
+            TopicCount = topicValues.Count;
             logger.Log("RefreshData count: " + TopicCount);
             return results;
         }
