@@ -31,8 +31,7 @@ namespace GalriRa
             }
             else
             {
-                int times = fieldTimesMap[field];
-                fieldTimesMap[field] = times+=1;
+                fieldTimesMap[field]++;
             }
         }
 
