@@ -134,7 +134,7 @@ namespace GalriRa
                 logger.Log("ConnectData topic: " + TopicID + " " + function);
                 // A quote topic needs exactly a symbol and a field; any other argument count gives
                 // #VALUE!.
-                if (Strings.Length < 2 || Strings.Length > 2)
+                if (Strings.Length != 2)
                 {
                     return ExcelErrorUtil.ToComError(ExcelError.ExcelErrorValue);
                 }
@@ -189,7 +189,6 @@ namespace GalriRa
                     string field = this._requestedCodes[code].RemoveField(TopicID);
                     if (codeToField.GetTopicCount() == 0)
                     {
-                        codeToField = null;
                         this._requestedCodes.Remove(code);
                     }
                     
