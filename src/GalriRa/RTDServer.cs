@@ -595,12 +595,12 @@ namespace GalriRa
             }
         }
 
-        void doQuoteResponse(string[] dataStruct)
+        void doQuoteResponse(string[] lines)
         {
-            string[] fieldKeys = dataStruct[1].Split(new[] { "," }, StringSplitOptions.None);
-            for (int i = 2; i < dataStruct.Length; i++)
+            string[] fieldKeys = lines[1].Split(new[] { "," }, StringSplitOptions.None);
+            for (int i = 2; i < lines.Length; i++)
             {
-                string[] dataLine = dataStruct[i].Split(new[] { "," }, StringSplitOptions.None);
+                string[] dataLine = lines[i].Split(new[] { "," }, StringSplitOptions.None);
                 string symbol = null;
                 for (int k = 0; k < fieldKeys.Length; k++)
                 {
@@ -652,9 +652,9 @@ namespace GalriRa
         }
 
 
-        void doHV2CmdResponse(string[] dataStruct)
+        void doHV2CmdResponse(string[] lines)
         {
-            string[] cmds = dataStruct[1].Split(new[] { "," }, StringSplitOptions.None);
+            string[] cmds = lines[1].Split(new[] { "," }, StringSplitOptions.None);
             foreach (string argu in cmds)
             {
                 switch (argu)
@@ -693,20 +693,20 @@ namespace GalriRa
             // asked to refresh. Quotes that arrive before login are dropped.
             if (e.Message.Length > 0)
             {
-                string[] tempArr = e.Message.Split(new[] { "\n" }, StringSplitOptions.None);
-                if (tempArr.Length > 1)
+                string[] lines = e.Message.Split(new[] { "\n" }, StringSplitOptions.None);
+                if (lines.Length > 1)
                 {
-                    string[] headerStruct = tempArr[0].Split(new[] { "," }, StringSplitOptions.None);
+                    string[] headerStruct = lines[0].Split(new[] { "," }, StringSplitOptions.None);
                     switch (headerStruct[1])
                     {
                         case Sender.REQID_HV2_CMD_MESSAGE:
                             {
-                                doHV2CmdResponse(tempArr);
+                                doHV2CmdResponse(lines);
                                 break;
                             }
                         case Sender.REQID_QUOTE:
                             {
-                                if (isPassphrasePassed) doQuoteResponse(tempArr);
+                                if (isPassphrasePassed) doQuoteResponse(lines);
                                 break;
                             }
                     }
